@@ -6,6 +6,7 @@ using QualityDownloader.Models;
 namespace QualityDownloader.Services
 {
     /// <summary>
+    /// Resolves a video page URL into its title and the list of streams that can be downloaded.
     /// The view model uses only these interfaces, so another implementation can be supplied through
     /// the MainViewModel constructor.
     /// </summary>
@@ -16,6 +17,10 @@ namespace QualityDownloader.Services
 
     public interface IDownloadService
     {
+        /// <summary>
+        /// Progress and status arrive through callbacks while the task runs; remuxing to MP4 is on
+        /// unless the caller passes false.
+        /// </summary>
         Task<DownloadResult> DownloadAsync(
             string url,
             StreamOption selected,
@@ -26,6 +31,7 @@ namespace QualityDownloader.Services
     }
 
     /// <summary>
+    /// Re-encodes a file already on disk, using an encoding profile.
     /// gpuScaleTo4K has an effect only when useHw is true.
     /// </summary>
     public interface IEncodeService

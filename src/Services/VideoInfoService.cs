@@ -13,8 +13,8 @@ public class VideoInfoService : IVideoInfoService {
         var buf = new StringBuilder();
         // yt-dlp -F lists formats. Tokenize text into tiny rows.
         await ProcessRunner.RunAsync(_s.YtDlpPath, $"-F --no-playlist -- {Q(url)}",
-            onOut: l => buf.AppendLine(l),
-            onErr: l => buf.AppendLine(l)
+            onStdOut: l => buf.AppendLine(l),
+            onStdErr: l => buf.AppendLine(l)
         );
         var text = buf.ToString();
         var list = ParseFormats(text);

@@ -39,13 +39,9 @@ namespace QualityDownloader.Services
 
             string? lastFile = null;
 
-            await ProcessRunner.RunAsync(
-                _s.YtDlpPath,
-                args,
-                null,
-                line =>
+            // yt-dlp writes progress and the merge line to stdout, warnings to stderr.
+            Action<string> onLine = line =>
                 {
-                    // yt-dlp output is read from stderr only; stdout is ignored.
                     if (line.Contains("[download]", StringComparison.OrdinalIgnoreCase))
                     {
                         // Matches percentages such as "45.3%"; values are capped at 100.
@@ -59,7 +55,8 @@ namespace QualityDownloader.Services
                         if (m.Success) lastFile = m.Groups[1].Value;
                     }
                     onStatus?.Invoke(line);
-                });
+                };
+            await ProcessRunner.RunAsync(_s.YtDlpPath, args, onLine, onLine);
 
             // If no merge line was seen, the newest file in the output folder is taken as the
             // result, even if it came from an earlier download.

@@ -34,6 +34,8 @@ namespace QualityDownloader.Services
             // when hardware is off.
             if (vcodec == "hevc_nvenc" && !useHw) vcodec = "libx265";
             if (vcodec == "h264_nvenc" && !useHw) vcodec = "libx264";
+            // The software encoders refuse the NVENC presets p1-p7, so a fallback leaves them out.
+            var extraArgs = vcodec == profile.VideoCodec ? profile.ExtraArgs : Regex.Replace(profile.ExtraArgs ?? "", @"-preset p[1-7]\b", "");
 
             // GPU filteri moraju biti pre -c:v
             var hwAccel = useHw ? "-hwaccel cuda " : "";
@@ -43,7 +45,7 @@ namespace QualityDownloader.Services
             if (useHw && gpuScaleTo4K)
                 extraFilters = "-vf \"scale_npp=3840:2160:interp_algo=lanczos\" ";
 
-            var args = $"-y {hwAccel}-i {Q(input)} {extraFilters}-c:v {vcodec} {profile.ExtraArgs} {Q(output)}";
+            var args = $"-y {hwAccel}-i {Q(input)} {extraFilters}-c:v {vcodec} {extraArgs} {Q(output)}";
 
             // A zero duration turns off progress reporting; status lines are still passed on.
             TimeSpan duration = await ProbeDurationAsync(input);

@@ -62,6 +62,21 @@ public class JobTests
         Assert.Contains(100d, progress);
     }
 
+    [Fact]
+    public async Task Failed_download_or_transcode_throws_instead_of_returning_a_file()
+    {
+        // The earlier download's files stay in the folder and must not come back as the result.
+        var input = await Download(remuxToMp4: true, new ConcurrentBag<double>());
+        var stream = new StreamOption { Id = "0" };
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new DownloadService(_settings).DownloadAsync(Site.Replace("clip.mpd", "missing.mpd"), stream, null, null));
+
+        File.Delete(input);
+        var profile = _settings.GetDefaultProfiles().First();
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new EncodeService(_settings).TranscodeAsync(input, profile, false, null, null));
+    }
+
     // yt-dlp skips a file that it already has, so each download starts from an empty folder.
     private async Task<string> Download(bool remuxToMp4, ConcurrentBag<double> progress)
     {

@@ -56,7 +56,8 @@ namespace QualityDownloader.Services
                     }
                     onStatus?.Invoke(line);
                 };
-            await ProcessRunner.RunAsync(_s.YtDlpPath, args, onLine, onLine);
+            var exit = await ProcessRunner.RunAsync(_s.YtDlpPath, args, onLine, onLine);
+            if (exit != 0) throw new InvalidOperationException($"yt-dlp exited with code {exit}");
 
             // If no merge line was seen, the newest file in the output folder is taken as the
             // result, even if it came from an earlier download.
@@ -73,7 +74,7 @@ namespace QualityDownloader.Services
                 var mp4Out = Path.Combine(Path.GetDirectoryName(lastFile)!, Path.GetFileNameWithoutExtension(lastFile) + "_remux.mp4");
                 // With -c copy the streams are copied without re-encoding; -y overwrites an
                 // earlier _remux file of the same name.
-                var exit = await ProcessRunner.RunAsync(_s.FfmpegPath, $"-y -i {Q(lastFile!)} -c copy {Q(mp4Out)}");
+                exit = await ProcessRunner.RunAsync(_s.FfmpegPath, $"-y -i {Q(lastFile!)} -c copy {Q(mp4Out)}");
                 if (exit == 0 && File.Exists(mp4Out))
                 {
                     lastFile = mp4Out;

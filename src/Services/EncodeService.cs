@@ -38,10 +38,10 @@ namespace QualityDownloader.Services
             var extraArgs = vcodec == profile.VideoCodec ? profile.ExtraArgs : Regex.Replace(profile.ExtraArgs ?? "", @"-preset p[1-7]\b", "");
 
             // GPU filteri moraju biti pre -c:v
-            var hwAccel = useHw ? "-hwaccel cuda " : "";
+            var hwAccel = useHw ? (gpuScaleTo4K ? "-hwaccel cuda -hwaccel_output_format cuda " : "-hwaccel cuda ") : "";
             string extraFilters = "";
             // The scale filter is placed after the input and before -c:v, and it only applies when
-            // hardware decoding is active.
+            // hardware decoding is active; its frames then stay in GPU memory.
             if (useHw && gpuScaleTo4K)
                 extraFilters = "-vf \"scale_npp=3840:2160:interp_algo=lanczos\" ";
 
@@ -50,7 +50,7 @@ namespace QualityDownloader.Services
             // A zero duration turns off progress reporting; status lines are still passed on.
             TimeSpan duration = await ProbeDurationAsync(input);
 
-            await ProcessRunner.RunAsync(
+            var exit = await ProcessRunner.RunAsync(
                 _s.FfmpegPath, args,
                 onStdOut: null,
                 onStdErr: line =>
@@ -69,6 +69,7 @@ namespace QualityDownloader.Services
                     }
                     onStatus?.Invoke(line);
                 });
+            if (exit != 0) throw new InvalidOperationException($"ffmpeg exited with code {exit}");
 
             return output;
         }

@@ -32,6 +32,8 @@ namespace QualityDownloader.ViewModels
         public ObservableCollection<StreamOption> FilteredStreams { get; } = new ObservableCollection<StreamOption>();
 
         private string? _url;
+        // The URL that the listed streams came from; Download uses it with their format id.
+        private string? _analyzedUrl;
         public string? Url
         {
             get => _url;
@@ -167,6 +169,7 @@ namespace QualityDownloader.ViewModels
             StreamOptions.Clear();
             FilteredStreams.Clear();
             AvailableResolutions.Clear();
+            _analyzedUrl = Url;
 
             // The UI thread waits here for the info service; the collections are filled on the UI
             // thread after the await.
@@ -210,7 +213,7 @@ namespace QualityDownloader.ViewModels
             Progress = 0;
 
             var result = await _download.DownloadAsync(
-                Url!, SelectedStream,
+                _analyzedUrl!, SelectedStream,
                 p => Progress = p,
                 msg => Status = msg,
                 RemuxToMp4

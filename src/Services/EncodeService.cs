@@ -38,12 +38,15 @@ namespace QualityDownloader.Services
             var extraArgs = vcodec == profile.VideoCodec ? profile.ExtraArgs : Regex.Replace(profile.ExtraArgs ?? "", @"-preset p[1-7]\b", "");
 
             // GPU filteri moraju biti pre -c:v
-            var hwAccel = useHw ? (gpuScaleTo4K ? "-hwaccel cuda -hwaccel_output_format cuda " : "-hwaccel cuda ") : "";
+            var hwAccel = useHw ? "-hwaccel cuda " : "";
             string extraFilters = "";
             // The scale filter is placed after the input and before -c:v, and it only applies when
-            // hardware decoding is active; its frames then stay in GPU memory.
+            // hardware decoding is active; the decoded frames then stay in GPU memory for it.
             if (useHw && gpuScaleTo4K)
+            {
+                hwAccel += "-hwaccel_output_format cuda ";
                 extraFilters = "-vf \"scale_npp=3840:2160:interp_algo=lanczos\" ";
+            }
 
             var args = $"-y {hwAccel}-i {Q(input)} {extraFilters}-c:v {vcodec} {extraArgs} {Q(output)}";
 

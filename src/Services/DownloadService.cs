@@ -16,9 +16,9 @@ namespace QualityDownloader.Services
 
     public class DownloadService : IDownloadService
     {
-        private readonly ISettingsService _s;
+        private readonly ISettingsService _settings;
 
-        public DownloadService(ISettingsService s) => _s = s;
+        public DownloadService(ISettingsService settings) => _settings = settings;
 
         public async Task<DownloadResult> DownloadAsync(
             string url,
@@ -27,15 +27,15 @@ namespace QualityDownloader.Services
             Action<string>? onStatus,
             bool remuxToMp4 = true)
         {
-            Directory.CreateDirectory(_s.OutputDir);
+            Directory.CreateDirectory(_settings.OutputDir);
 
             // The format asks for the chosen video id plus the best audio, with a single best
             // format as fallback if that pair cannot be fetched.
-            var ychoice = $"{selected.Id}+bestaudio/best";
-            var outTemplate = Path.Combine(_s.OutputDir, "%(title)s.%(ext)s");
+            var format = $"{selected.Id}+bestaudio/best";
+            var outTemplate = Path.Combine(_settings.OutputDir, "%(title)s.%(ext)s");
             // The path and the URL are quoted for the command line; the stream id is inserted
             // without quotes.
-            var args = $"-f {ychoice} -o {Q(outTemplate)} {Q(url)} --no-playlist";
+            var args = $"-f {format} -o {Q(outTemplate)} {Q(url)} --no-playlist";
 
             string? lastFile = null;
 
@@ -56,14 +56,14 @@ namespace QualityDownloader.Services
                     }
                     onStatus?.Invoke(line);
                 };
-            var exit = await ProcessRunner.RunAsync(_s.YtDlpPath, args, onLine, onLine);
+            var exit = await ProcessRunner.RunAsync(_settings.YtDlpPath, args, onLine, onLine);
             if (exit != 0) throw new InvalidOperationException($"yt-dlp exited with code {exit}");
 
             // If no merge line was seen, the newest file in the output folder is taken as the
             // result, even if it came from an earlier download.
             if (string.IsNullOrEmpty(lastFile))
             {
-                lastFile = Directory.GetFiles(_s.OutputDir)
+                lastFile = Directory.GetFiles(_settings.OutputDir)
                                     .OrderByDescending(File.GetLastWriteTimeUtc)
                                     .FirstOrDefault();
             }
@@ -74,7 +74,7 @@ namespace QualityDownloader.Services
                 var mp4Out = Path.Combine(Path.GetDirectoryName(lastFile)!, Path.GetFileNameWithoutExtension(lastFile) + "_remux.mp4");
                 // With -c copy the streams are copied without re-encoding; -y overwrites an
                 // earlier _remux file of the same name.
-                exit = await ProcessRunner.RunAsync(_s.FfmpegPath, $"-y -i {Q(lastFile!)} -c copy {Q(mp4Out)}");
+                exit = await ProcessRunner.RunAsync(_settings.FfmpegPath, $"-y -i {Q(lastFile!)} -c copy {Q(mp4Out)}");
                 if (exit == 0 && File.Exists(mp4Out))
                 {
                     lastFile = mp4Out;
@@ -84,7 +84,7 @@ namespace QualityDownloader.Services
                     // If MP4 remux fails, try MKV remux so that file is at least containerized correctly
                     var mkvOut = Path.Combine(Path.GetDirectoryName(lastFile)!, Path.GetFileNameWithoutExtension(lastFile) + "_remux.mkv");
                     // If the MKV copy also fails, the original file is kept as the result.
-                    exit = await ProcessRunner.RunAsync(_s.FfmpegPath, $"-y -i {Q(lastFile!)} -c copy {Q(mkvOut)}");
+                    exit = await ProcessRunner.RunAsync(_settings.FfmpegPath, $"-y -i {Q(lastFile!)} -c copy {Q(mkvOut)}");
                     if (exit == 0 && File.Exists(mkvOut))
                         lastFile = mkvOut;
                 }

@@ -9,9 +9,9 @@ namespace QualityDownloader.Services
 {
     public class EncodeService : IEncodeService
     {
-        private readonly ISettingsService _s;
+        private readonly ISettingsService _settings;
 
-        public EncodeService(ISettingsService s) => _s = s;
+        public EncodeService(ISettingsService settings) => _settings = settings;
 
         public async Task<string> TranscodeAsync(
             string input,
@@ -54,7 +54,7 @@ namespace QualityDownloader.Services
             TimeSpan duration = await ProbeDurationAsync(input);
 
             var exit = await ProcessRunner.RunAsync(
-                _s.FfmpegPath, args,
+                _settings.FfmpegPath, args,
                 onStdOut: null,
                 onStdErr: line =>
                 {
@@ -82,7 +82,7 @@ namespace QualityDownloader.Services
             var all = string.Empty;
             // Running ffmpeg with only -i prints the stream info, including Duration, to stderr
             // and exits without producing output; its non-zero exit code is ignored.
-            await ProcessRunner.RunAsync(_s.FfmpegPath, $"-i {Q(input)}",
+            await ProcessRunner.RunAsync(_settings.FfmpegPath, $"-i {Q(input)}",
                 onStdErr: l => all += l + "\n");
 
             var m = Regex.Match(all, @"Duration:\s*(\d+):(\d+):(\d+)\.(\d+)");

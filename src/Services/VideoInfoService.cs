@@ -6,13 +6,13 @@ using System.Text.RegularExpressions;
 namespace QualityDownloader.Services;
 
 public class VideoInfoService : IVideoInfoService {
-    private readonly ISettingsService _s;
-    public VideoInfoService(ISettingsService s) { _s=s; }
+    private readonly ISettingsService _settings;
+    public VideoInfoService(ISettingsService settings) { _settings=settings; }
 
     public async Task<VideoInfo> GetInfoAsync(string url) {
         var buf = new StringBuilder();
         // yt-dlp -F lists formats. Tokenize text into tiny rows.
-        await ProcessRunner.RunAsync(_s.YtDlpPath, $"-F --no-playlist -- {Q(url)}",
+        await ProcessRunner.RunAsync(_settings.YtDlpPath, $"-F --no-playlist -- {Q(url)}",
             onStdOut: l => buf.AppendLine(l),
             onStdErr: l => buf.AppendLine(l)
         );

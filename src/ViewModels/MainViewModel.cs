@@ -129,11 +129,11 @@ namespace QualityDownloader.ViewModels
             set { if (_progress == value) return; _progress = value; OnPropertyChanged(); }
         }
 
-        private string? _last;
+        private string? _lastDownloadedPath;
         public string? LastDownloadedPath
         {
-            get => _last;
-            set { if (_last == value) return; _last = value; OnPropertyChanged(); TranscodeCommand.RaiseCanExecuteChanged(); }
+            get => _lastDownloadedPath;
+            set { if (_lastDownloadedPath == value) return; _lastDownloadedPath = value; OnPropertyChanged(); TranscodeCommand.RaiseCanExecuteChanged(); }
         }
 
         public MainViewModel(IVideoInfoService videoInfo, IDownloadService download, IEncodeService encode, ISettingsService settings)

@@ -27,7 +27,7 @@ public class StreamOption {
     /// <summary>
     /// Any value other than "video+audio", audio-only included, is shown as "video-only".
     /// </summary>
-    public string FriendlyShort => (Resolution + " · " + (MediaType=="video+audio"?"video+audio":"video-only"));
+    public string FriendlyShort => Resolution + " · " + (MediaType=="video+audio"?"video+audio":"video-only");
     public override string ToString() => Friendly;
 }
 

@@ -74,7 +74,7 @@ namespace QualityDownloader.Services
                 var mp4Out = Path.Combine(Path.GetDirectoryName(lastFile)!, Path.GetFileNameWithoutExtension(lastFile) + "_remux.mp4");
                 // With -c copy the streams are copied without re-encoding; -y overwrites an
                 // earlier _remux file of the same name.
-                exit = await ProcessRunner.RunAsync(_settings.FfmpegPath, $"-y -i {Q(lastFile!)} -c copy {Q(mp4Out)}");
+                exit = await ProcessRunner.RunAsync(_settings.FfmpegPath, $"-y -i {Q(lastFile)} -c copy {Q(mp4Out)}");
                 if (exit == 0 && File.Exists(mp4Out))
                 {
                     lastFile = mp4Out;
@@ -84,7 +84,7 @@ namespace QualityDownloader.Services
                     // If MP4 remux fails, try MKV remux so that file is at least containerized correctly
                     var mkvOut = Path.Combine(Path.GetDirectoryName(lastFile)!, Path.GetFileNameWithoutExtension(lastFile) + "_remux.mkv");
                     // If the MKV copy also fails, the original file is kept as the result.
-                    exit = await ProcessRunner.RunAsync(_settings.FfmpegPath, $"-y -i {Q(lastFile!)} -c copy {Q(mkvOut)}");
+                    exit = await ProcessRunner.RunAsync(_settings.FfmpegPath, $"-y -i {Q(lastFile)} -c copy {Q(mkvOut)}");
                     if (exit == 0 && File.Exists(mkvOut))
                         lastFile = mkvOut;
                 }

@@ -16,8 +16,7 @@ public class VideoInfoService : IVideoInfoService {
             onStdOut: l => buf.AppendLine(l),
             onStdErr: l => buf.AppendLine(l)
         );
-        var text = buf.ToString();
-        var list = ParseFormats(text);
+        var list = ParseFormats(buf.ToString());
         return new VideoInfo {
             Title = url,
             Streams = list
@@ -48,7 +47,7 @@ public class VideoInfoService : IVideoInfoService {
             // A line marked neither "video only" nor "audio only" counts as muxed.
             var media = line.IndexOf("video only", StringComparison.OrdinalIgnoreCase)>=0 ? "video-only" : (line.IndexOf("audio only", StringComparison.OrdinalIgnoreCase)>=0 ? "audio-only" : "video+audio");
             long? br = null; var brM = Regex.Match(line, @"\b(\d{3,6})k\b"); if (brM.Success && long.TryParse(brM.Groups[1].Value, out var kbps)) br = kbps;
-            list.Add(new StreamOption { Id=id, Resolution=res!, Fps=fps, Codec=codec, MediaType=media, Ext=ext, BitrateKbps=br, ApproxBitrate= br!=null? $"{br} kbps":"" });
+            list.Add(new StreamOption { Id=id, Resolution=res, Fps=fps, Codec=codec, MediaType=media, Ext=ext, BitrateKbps=br, ApproxBitrate= br!=null? $"{br} kbps":"" });
         }
         return list;
     }

@@ -20,7 +20,7 @@ namespace QualityDownloader.Utils
             var total = ToDouble(values[1]);
             var actual = ToDouble(values[2]);
             // A missing or non-Thickness value counts as a zero border.
-            var border = (values[3] as System.Windows.Thickness? ?? new System.Windows.Thickness(0));
+            var border = values[3] as Thickness? ?? new Thickness(0);
 
             // A total of zero or less returns 0 and avoids dividing by zero.
             if (total <= 0) return 0d;

@@ -10,9 +10,9 @@ namespace QualityDownloader.Utils
     public class RelayCommand : ICommand
     {
         private readonly Func<object?, bool>? _can;
-        private readonly Func<object?, System.Threading.Tasks.Task> _exec;
+        private readonly Func<object?, Task> _exec;
 
-        public RelayCommand(Func<object?, System.Threading.Tasks.Task> exec, Func<object?, bool>? can = null)
+        public RelayCommand(Func<object?, Task> exec, Func<object?, bool>? can = null)
         {
             _exec = exec ?? throw new ArgumentNullException(nameof(exec));
             _can = can;

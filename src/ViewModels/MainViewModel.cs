@@ -233,7 +233,7 @@ namespace QualityDownloader.ViewModels
             // Nothing in the Transcode command checks the profile, so a null selection is passed
             // through as is.
             var output = await _encode.TranscodeAsync(
-                LastDownloadedPath!,
+                LastDownloadedPath,
                 SelectedEncodeProfile!,
                 UseHardware,
                 p => Progress = p,
@@ -249,7 +249,7 @@ namespace QualityDownloader.ViewModels
         {
             FilteredStreams.Clear();
 
-            System.Collections.Generic.IEnumerable<StreamOption> query = this.StreamOptions.AsEnumerable();
+            IEnumerable<StreamOption> query = this.StreamOptions.AsEnumerable();
 
             // 1) rezolucija
             if (!string.IsNullOrWhiteSpace(SelectedResolution))
@@ -270,7 +270,7 @@ namespace QualityDownloader.ViewModels
         /// Only the letter p is stripped, so "1080p60" gives 108060, and "1920x1080" fails to parse
         /// and becomes 0.
         /// </summary>
-        private static int TryResToInt(string r)
+        private static int TryResToInt(string? r)
         {
             if (string.IsNullOrWhiteSpace(r)) return 0;
             r = r.Trim().ToLowerInvariant().Replace("p", "");
